@@ -40,7 +40,7 @@ public partial class UpdateCheckDialog : Window
 
     private void ApplyMode(UpdateDialogMode mode)
     {
-        if (mode == UpdateDialogMode.Latest)
+        if (mode == UpdateDialogMode.UpToDate)
         {
             SetPopupImage(LatestPopupImage, new Int32Rect(134, 153, 1405, 626));
             CloseButton.Visibility = Visibility.Collapsed;
@@ -51,7 +51,7 @@ public partial class UpdateCheckDialog : Window
             return;
         }
 
-        // Any mode other than Latest gets the Required layout with all three hotspots.
+        // Any mode other than UpToDate gets the Required layout with all three hotspots.
         SetPopupImage(RequiredPopupImage, new Int32Rect(170, 105, 1332, 718));
         CloseButton.Visibility = Visibility.Visible;
         SecondaryButton.Visibility = Visibility.Visible;

@@ -2,6 +2,8 @@
  * Describes one world backup found on disk and turns it into a single list line.
  * BackupRestoreResult carries the paths that a restore produced.
  */
+using System.IO;
+
 namespace DralaTra.Models;
 
 public sealed class OfficialBackupArchive

@@ -11,6 +11,7 @@ public enum Ue4ssInstallState
     ServerCopyReady,
     RestartRequired,
     Ready,
+    ReadyNeedsApply,
     UpdateAvailable,
     Broken,
     InvalidPackage,

@@ -19,15 +19,20 @@ public sealed class NoticeFeedService
 	/// One client per service instance; a request running past eight seconds ends in an exception
 	/// rather than an empty list.
 	/// </summary>
-	private readonly HttpClient _httpClient = new()
-	{
-		Timeout = TimeSpan.FromSeconds(8),
-	};
+	private readonly HttpClient _httpClient;
 
 	private static readonly JsonSerializerOptions JsonOptions = new()
 	{
 		PropertyNameCaseInsensitive = true,
 	};
+
+	public NoticeFeedService(HttpClient? httpClient = null)
+	{
+		_httpClient = httpClient ?? new HttpClient
+		{
+			Timeout = TimeSpan.FromSeconds(8),
+		};
+	}
 
 	public async Task<IReadOnlyList<Models.NoticeItem>> LoadAsync(CancellationToken cancellationToken = default)
 	{

@@ -6,6 +6,7 @@
  * shape, so a single odd page never breaks parsing. Network errors, non-success replies and
  * malformed JSON do surface as exceptions.
  */
+using System.IO;
 using System.Net.Http;
 using System.Text.Json;
 using DralaTra.Models;
@@ -86,14 +87,12 @@ public sealed class NotionService
                 continue;
             }
 
-            notices.Add(new NoticeItem
-            {
-                Level = CleanNoticeLevel(SelectOrStatus(properties, "중요도")),
-                Title = title,
-                DateText = Date(properties, "작성일"),
-                Body = Text(properties, "본문"),
-                Link = Url(properties, "링크")
-            });
+            notices.Add(new NoticeItem(
+                Title: title,
+                DateText: Date(properties, "작성일"),
+                Body: Text(properties, "본문"),
+                Level: CleanNoticeLevel(SelectOrStatus(properties, "중요도")),
+                Link: Url(properties, "링크")));
         }
 
         // An empty result is always Array.Empty, never null.

@@ -1,261 +1,300 @@
 /*
- * Locates the game's automatic world backups and restores one over the live world. The constructor
- * resolves the server directory once, derives every other path from it, and publishes the launcher
- * backup root to BackupMetadata. FindOfficialBackups lists candidate folders newest first.
- * RestoreAsync copies the chosen folder to staging, validates the copy there, zips the current
- * world, then deletes the world folder and moves the staged copy into its place, so the live world
- * is untouched until the copy passes validation and the zip exists.
+ * Lists the game's own world save backups and restores one into its world folder. Every path is
+ * derived from the server folder reported by the server service. RestoreAsync runs in a fixed
+ * order: it refuses while the server runs, validates the chosen folder, resolves the target world,
+ * zips that world into the safety folder, and only then copies the backup over it. Because the zip
+ * is written before any world file is touched, the state before the restore stays in the archive
+ * if the copy fails partway.
  */
 using System.IO;
 using System.IO.Compression;
-using System.Text;
-using System.Text.Json;
+using System.Linq;
 using DralaTra.Models;
 
 namespace DralaTra.Services;
 
 public sealed class OfficialBackupRestoreService
 {
-    private static readonly JsonSerializerOptions BackupJsonOptions = new()
-    {
-        PropertyNameCaseInsensitive = true
-    };
+	private readonly PalworldServerService _serverService;
 
-    public string ServerWorkingDirectory { get; }
-    public string SavedFolderPath { get; }
-    public string SaveGamesFolderPath { get; }
-    public string RestoreStagingFolderPath { get; }
-    public string SafetyBackupsFolderPath { get; }
-    public string OfficialBackupsFolderPath { get; }
+	public OfficialBackupRestoreService(PalworldServerService serverService)
+	{
+		_serverService = serverService;
+	}
 
-    public OfficialBackupRestoreService()
-    {
-        ServerWorkingDirectory = ResolveServerWorkingDirectory();
-        SavedFolderPath = Path.Combine(ServerWorkingDirectory, "AlroMexSavedata", "Backups");
-        SaveGamesFolderPath = Path.Combine(ServerWorkingDirectory, "Pal", "Saved", "SaveGames");
-        RestoreStagingFolderPath = Path.Combine(ServerWorkingDirectory, "AlroMexSavedata", "RestoreStaging");
-        SafetyBackupsFolderPath = Path.Combine(ServerWorkingDirectory, "AlroMexSavedata", "SafetyBackups");
-        OfficialBackupsFolderPath = Path.Combine(SaveGamesFolderPath, "0");
-        // Shared static state: other code reads this root from BackupMetadata, and each new
-        // instance overwrites it.
-        BackupMetadata.BackupRootFolderPath = SavedFolderPath;
-    }
+	/// <summary>
+	/// Recomputed on every access, so it follows any change in the server folder.
+	/// </summary>
+	public string SavedFolderPath => Path.Combine(_serverService.GetServerFolderPath(), "Pal", "Saved");
 
-    public IReadOnlyList<OfficialBackupArchive> FindOfficialBackups()
-    {
-        if (!Directory.Exists(OfficialBackupsFolderPath))
-        {
-            return Array.Empty<OfficialBackupArchive>();
-        }
+	public string SaveGamesFolderPath => Path.Combine(SavedFolderPath, "SaveGames");
 
-        // Only folders named backup directly inside each world folder are considered.
-        // CreateOfficialBackupArchive drops any whose parent name is not a GUID, and the rest are
-        // sorted newest first by DateTime.
-        return Directory.EnumerateDirectories(OfficialBackupsFolderPath)
-            .SelectMany(worldDirectory => Directory.EnumerateDirectories(worldDirectory, "backup", SearchOption.TopDirectoryOnly))
-            .Select(CreateOfficialBackupArchive)
-            .Where(info => info != null)
-            .Cast<OfficialBackupArchive>()
-            .OrderByDescending(info => info.DateTime)
-            .ToArray();
-    }
+	/// <summary>
+	/// Sits beside the "0" world root rather than inside it, so safety archives never show up in
+	/// FindOfficialBackups.
+	/// </summary>
+	public string SafetyBackupFolderPath => Path.Combine(SaveGamesFolderPath, "_T2PalWorldSafetyBackups");
 
-    /// <summary>
-    /// All work runs synchronously on the calling thread, and the returned task is already
-    /// complete. Cancellation is honoured up to the point where the old world folder is deleted.
-    /// </summary>
-    public Task<BackupRestoreResult> RestoreAsync(string backupFolderPath, CancellationToken cancellationToken = default)
-    {
-        cancellationToken.ThrowIfCancellationRequested();
-        if (string.IsNullOrWhiteSpace(backupFolderPath) || !Directory.Exists(backupFolderPath))
-        {
-            throw new FileNotFoundException("복구할 공식 백업 폴더를 찾을 수 없습니다.", backupFolderPath);
-        }
+	public IReadOnlyList<OfficialBackupArchive> FindOfficialBackups()
+	{
+		var worldRootFolderPath = Path.Combine(SaveGamesFolderPath, "0");
+		if (!Directory.Exists(worldRootFolderPath))
+		{
+			return [];
+		}
 
-        var archive = CreateOfficialBackupArchive(backupFolderPath);
-        if (archive == null)
-        {
-            throw new InvalidDataException("선택한 폴더는 공식 world 백업 폴더가 아닙니다.");
-        }
+		// Each subfolder of "0" is treated as a world. Backups from all worlds are merged and
+		// sorted newest first.
+		return Directory.EnumerateDirectories(worldRootFolderPath)
+			.SelectMany(FindWorldBackups)
+			.OrderByDescending(archive => archive.LastWriteTime)
+			.ToList();
+	}
 
-        var destinationWorldFolder = Path.Combine(SaveGamesFolderPath, "0", archive.WorldId);
-        // Staging names add a GUID, so repeated restores never share a folder. The zip name has
-        // only second resolution; if that file already exists, CreateFromDirectory throws before
-        // the world is touched.
-        var tempFolder = Path.Combine(RestoreStagingFolderPath, $"{DateTime.Now:yyyyMMdd-HHmmss}-{Guid.NewGuid():N}");
-        var safetyZipPath = Path.Combine(SafetyBackupsFolderPath, $"{DateTime.Now:yyyyMMdd-HHmmss}_before-restore-{archive.WorldId}.zip");
+	/// <summary>
+	/// Cancellation is observed only before the safety zip and between copy steps; the zip itself
+	/// runs to completion.
+	/// </summary>
+	public async Task<BackupRestoreResult> RestoreAsync(string backupFolderPath, CancellationToken cancellationToken = default)
+	{
+		cancellationToken.ThrowIfCancellationRequested();
 
-        try
-        {
-            Directory.CreateDirectory(RestoreStagingFolderPath);
-            Directory.CreateDirectory(SafetyBackupsFolderPath);
-            // For folders listed by FindOfficialBackups, the source lies inside the destination
-            // world folder, so it must be copied out before that folder is deleted.
-            CopyDirectory(archive.FolderPath, tempFolder, cancellationToken);
-            ValidateRestoredWorld(tempFolder);
+		if (_serverService.IsServerRunning())
+		{
+			throw new InvalidOperationException("서버 실행 중에는 복구할 수 없습니다. 서버를 먼저 중지해주세요.");
+		}
 
-            if (Directory.Exists(destinationWorldFolder))
-            {
-                ZipFile.CreateFromDirectory(
-                    destinationWorldFolder,
-                    safetyZipPath,
-                    CompressionLevel.SmallestSize,
-                    includeBaseDirectory: false);
-            }
+		if (!Directory.Exists(backupFolderPath))
+		{
+			throw new DirectoryNotFoundException("선택한 백업 폴더를 찾을 수 없습니다: " + backupFolderPath);
+		}
 
-            // Last cancellation point; after it the old world is deleted and replaced.
-            if (cancellationToken.IsCancellationRequested)
-            {
-                TryDeleteDirectory(tempFolder);
-                cancellationToken.ThrowIfCancellationRequested();
-            }
+		if (!ContainsWorldSaveFiles(backupFolderPath))
+		{
+			throw new InvalidOperationException("선택한 백업 폴더에서 월드 저장 파일을 찾을 수 없습니다.");
+		}
 
-            if (Directory.Exists(destinationWorldFolder))
-            {
-                Directory.Delete(destinationWorldFolder, recursive: true);
-            }
+		// The target is resolved first so that the safety zip covers exactly the folder about to
+		// be overwritten.
+		var worldFolderPath = FindWorldFolderForBackup(backupFolderPath);
+		var safetyBackupPath = CreateSafetyBackup(worldFolderPath);
+		await ReplaceWorldPayloadAsync(backupFolderPath, worldFolderPath, cancellationToken);
 
-            Directory.CreateDirectory(Path.GetDirectoryName(destinationWorldFolder)!);
-            MoveDirectory(tempFolder, destinationWorldFolder);
-            // When there was no world to zip, the safety-backup field carries a message instead of
-            // a path.
-            var result = new BackupRestoreResult(
-                archive.FilePath,
-                File.Exists(safetyZipPath) ? safetyZipPath : "기존 월드 폴더가 없어 safety backup은 만들지 않았습니다.",
-                destinationWorldFolder);
-            return Task.FromResult(result);
-        }
-        catch (Exception ex)
-        {
-            TryDeleteDirectory(tempFolder);
-            // Callers can read these two Data entries to report where the zip and the world are;
-            // the zip entry is empty when no zip was written.
-            ex.Data["SafetyBackupPath"] = File.Exists(safetyZipPath) ? safetyZipPath : "";
-            ex.Data["WorldFolderPath"] = destinationWorldFolder;
-            throw;
-        }
-    }
+		return new BackupRestoreResult
+		{
+			RestoredFrom = backupFolderPath,
+			SafetyBackupPath = safetyBackupPath,
+			WorldFolderPath = worldFolderPath,
+		};
+	}
 
-    private static OfficialBackupArchive? CreateOfficialBackupArchive(string folderPath)
-    {
-        var folder = new DirectoryInfo(folderPath);
-        // A folder qualifies when its name matches OfficialBackupFolderName, ignoring case, and
-        // its parent's name parses as a GUID; that parent name becomes the world id. Listing does
-        // not require Level.sav, and the counts cover only top-level .sav files in Players and
-        // Pets.
-        if (!string.Equals(folder.Name, BackupMetadata.OfficialBackupFolderName, StringComparison.OrdinalIgnoreCase) ||
-            folder.Parent is null || !Guid.TryParse(folder.Parent.Name, out _))
-        {
-            return null;
-        }
+	public string? TryFindCurrentWorldFolderPath()
+	{
+		try
+		{
+			return FindCurrentWorldFolderPath();
+		}
+		catch
+		{
+			return null;
+		}
+	}
 
-        var playerData = new DirectoryInfo(Path.Combine(folderPath, "Players"));
-        var petData = new DirectoryInfo(Path.Combine(folderPath, "Pets"));
-        var playerFiles = playerData.Exists ? playerData.GetFiles("*.sav", SearchOption.TopDirectoryOnly).Length : 0;
-        var petFileCount = petData.Exists ? petData.GetFiles("*.sav", SearchOption.TopDirectoryOnly).Length : 0;
-        var levelFile = Path.Combine(folderPath, "Level.sav");
-        return new OfficialBackupArchive(
-            folder.FullName,
-            folder.Name,
-            folder.LastWriteTime,
-            playerFiles,
-            petFileCount,
-            File.Exists(levelFile),
-            folder.Parent.Name);
-    }
+	private IEnumerable<OfficialBackupArchive> FindWorldBackups(string worldFolderPath)
+	{
+		// Trimming the trailing separator keeps GetFileName from returning an empty world id.
+		var worldId = Path.GetFileName(worldFolderPath.TrimEnd(Path.DirectorySeparatorChar));
+		var worldBackupFolderPath = Path.Combine(worldFolderPath, "backup", "world");
 
-    private string ResolveServerWorkingDirectory()
-    {
-        // Resolution order: PalworldInstallPath from serversettings.json beside the executable,
-        // with environment variables expanded. Next comes the executable folder if it holds
-        // PalServer.exe, then its parent if that does, and otherwise the executable folder anyway.
-        var configuredPath = GetConfiguredServerWorkingDirectory();
-        if (!string.IsNullOrWhiteSpace(configuredPath))
-        {
-            return Path.GetFullPath(Environment.ExpandEnvironmentVariables(configuredPath.Trim()));
-        }
+		if (!Directory.Exists(worldBackupFolderPath))
+		{
+			return [];
+		}
 
-        var currentExecutableFolder = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-        if (File.Exists(Path.Combine(currentExecutableFolder, "PalServer.exe")))
-        {
-            return currentExecutableFolder;
-        }
+		// Only folders with save markers are listed. Each entry's size walks its whole tree, and
+		// that happens when the caller's ToList enumerates it.
+		return Directory.EnumerateDirectories(worldBackupFolderPath)
+			.Where(ContainsWorldSaveFiles)
+			.Select(path => new DirectoryInfo(path))
+			.Select(directory => new OfficialBackupArchive
+			{
+				FilePath = directory.FullName,
+				WorldId = worldId,
+				LastWriteTime = directory.LastWriteTime,
+				Length = GetDirectorySize(directory.FullName),
+				IsDirectory = true,
+			});
+	}
 
-        var siblingFolder = Path.GetFullPath(Path.Combine(currentExecutableFolder, ".."));
-        if (File.Exists(Path.Combine(siblingFolder, "PalServer.exe")))
-        {
-            return siblingFolder;
-        }
+	/// <summary>
+	/// Expects the layout &lt;world&gt;/backup/world/&lt;backup&gt;. For example,
+	/// .../0/ABC/backup/world/X maps to .../0/ABC. Any other location falls back to the most
+	/// recently written current world.
+	/// </summary>
+	private string FindWorldFolderForBackup(string backupFolderPath)
+	{
+		var backupFolder = new DirectoryInfo(backupFolderPath);
+		var levelFolder = backupFolder.Parent;
+		var backupRootFolder = levelFolder?.Parent;
+		var worldFolder = backupRootFolder?.Parent;
 
-        return currentExecutableFolder;
-    }
+		if (levelFolder is not null
+			&& backupRootFolder is not null
+			&& worldFolder is not null
+			&& levelFolder.Name.Equals("world", StringComparison.OrdinalIgnoreCase)
+			&& backupRootFolder.Name.Equals("backup", StringComparison.OrdinalIgnoreCase)
+			&& Directory.Exists(worldFolder.FullName))
+		{
+			return worldFolder.FullName;
+		}
 
-    private string GetConfiguredServerWorkingDirectory()
-    {
-        // Any read or parse error yields an empty string, which falls back to detection.
-        try
-        {
-            var path = Path.Combine(AppContext.BaseDirectory, "serversettings.json");
-            if (!File.Exists(path))
-            {
-                return "";
-            }
-            using var document = JsonDocument.Parse(File.ReadAllText(path, Encoding.UTF8));
-            return document.RootElement.TryGetProperty("PalworldInstallPath", out var value)
-                && value.ValueKind == JsonValueKind.String
-                ? value.GetString() ?? ""
-                : "";
-        }
-        catch
-        {
-            return "";
-        }
-    }
+		return FindCurrentWorldFolderPath();
+	}
 
-    private static void CopyDirectory(string source, string destination, CancellationToken cancellationToken)
-    {
-        // Only files are copied, so empty subfolders are not recreated; existing targets are
-        // overwritten, and cancellation is checked once per file.
-        foreach (var file in Directory.EnumerateFiles(source, "*", SearchOption.AllDirectories))
-        {
-            cancellationToken.ThrowIfCancellationRequested();
-            var target = Path.Combine(destination, Path.GetRelativePath(source, file));
-            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-            File.Copy(file, target, overwrite: true);
-        }
-    }
+	/// <summary>
+	/// Folders named "backup" and folders without save markers are skipped. The newest by last
+	/// write time wins, and the method throws when none qualify; TryFindCurrentWorldFolderPath
+	/// turns that into null.
+	/// </summary>
+	private string FindCurrentWorldFolderPath()
+	{
+		var worldRootFolderPath = Path.Combine(SaveGamesFolderPath, "0");
+		if (!Directory.Exists(worldRootFolderPath))
+		{
+			throw new DirectoryNotFoundException("월드 저장 루트 폴더를 찾을 수 없습니다: " + worldRootFolderPath);
+		}
 
-    private static void MoveDirectory(string source, string destination)
-    {
-        // Directory.Move throws IOException for cross-volume moves or an existing target; the
-        // copy-then-delete fallback covers that case.
-        try { Directory.Move(source, destination); }
-        catch (IOException)
-        {
-            CopyDirectory(source, destination, CancellationToken.None);
-            Directory.Delete(source, recursive: true);
-        }
-    }
+		var worldFolders = Directory.EnumerateDirectories(worldRootFolderPath)
+			.Where(path => !Path.GetFileName(path).Equals("backup", StringComparison.OrdinalIgnoreCase))
+			.Where(ContainsWorldSaveFiles)
+			.Select(path => new DirectoryInfo(path))
+			.OrderByDescending(directory => directory.LastWriteTime)
+			.ToList();
 
-    private static void ValidateRestoredWorld(string worldFolder)
-    {
-        // Runs on the staged copy: a world needs Level.sav and at least one .sav file in Players.
-        if (!File.Exists(Path.Combine(worldFolder, "Level.sav")))
-        {
-            throw new InvalidDataException("백업에 Level.sav가 없어 복구 대상으로 사용할 수 없습니다.");
-        }
-        var players = Path.Combine(worldFolder, "Players");
-        if (!Directory.Exists(players) || !Directory.EnumerateFiles(players, "*.sav").Any())
-        {
-            throw new InvalidDataException("백업에 Players 데이터가 없어 복구 대상으로 사용할 수 없습니다.");
-        }
-    }
+		if (worldFolders.Count == 0)
+		{
+			throw new DirectoryNotFoundException("월드 저장 폴더를 찾을 수 없습니다: " + worldRootFolderPath);
+		}
 
-    private static void TryDeleteDirectory(string folder)
-    {
-        // Errors are swallowed so that cleanup inside a catch block never replaces the original
-        // exception.
-        try { if (Directory.Exists(folder)) Directory.Delete(folder, true); }
-        catch { }
-    }
+		return worldFolders[0].FullName;
+	}
+
+	private string CreateSafetyBackup(string worldFolderPath)
+	{
+		Directory.CreateDirectory(SafetyBackupFolderPath);
+
+		var worldId = Path.GetFileName(worldFolderPath.TrimEnd(Path.DirectorySeparatorChar));
+		// The timestamp only resolves to the second, so the archive name is unique only per world
+		// and second.
+		var archivePath = Path.Combine(SafetyBackupFolderPath, $"SafetyBackup_{worldId}_{DateTime.Now:yyyyMMdd_HHmmss}.zip");
+
+		// With includeBaseDirectory set, every entry sits under the world folder's name inside the
+		// zip.
+		ZipFile.CreateFromDirectory(worldFolderPath, archivePath, CompressionLevel.Optimal, includeBaseDirectory: true);
+
+		return archivePath;
+	}
+
+	/// <summary>
+	/// Merges rather than mirrors. Each top-level subfolder of the backup replaces its namesake,
+	/// top-level files are overwritten, and world files absent from the backup are left in place.
+	/// </summary>
+	private static async Task ReplaceWorldPayloadAsync(string backupFolderPath, string worldFolderPath, CancellationToken cancellationToken)
+	{
+		cancellationToken.ThrowIfCancellationRequested();
+
+		Directory.CreateDirectory(worldFolderPath);
+
+		foreach (var entryPath in Directory.EnumerateDirectories(backupFolderPath))
+		{
+			cancellationToken.ThrowIfCancellationRequested();
+
+			var targetPath = Path.Combine(worldFolderPath, Path.GetFileName(entryPath));
+			// If the delete fails, copying proceeds over whatever remains, and File.Create
+			// truncates each file it rewrites.
+			TryDeleteDirectory(targetPath);
+			await CopyDirectoryAsync(entryPath, targetPath, cancellationToken);
+		}
+
+		foreach (var filePath in Directory.EnumerateFiles(backupFolderPath))
+		{
+			cancellationToken.ThrowIfCancellationRequested();
+
+			var targetFilePath = Path.Combine(worldFolderPath, Path.GetFileName(filePath));
+			File.Copy(filePath, targetFilePath, overwrite: true);
+			// File.Copy is synchronous, so yielding lets the awaiting context run between files.
+			await Task.Yield();
+		}
+	}
+
+	internal static async Task CopyDirectoryAsync(string sourceDirectory, string targetDirectory, CancellationToken cancellationToken)
+	{
+		Directory.CreateDirectory(targetDirectory);
+
+		// Creates the whole folder tree first, so empty subfolders are reproduced too.
+		foreach (var directoryPath in Directory.EnumerateDirectories(sourceDirectory, "*", SearchOption.AllDirectories))
+		{
+			cancellationToken.ThrowIfCancellationRequested();
+
+			var relativePath = Path.GetRelativePath(sourceDirectory, directoryPath);
+			Directory.CreateDirectory(Path.Combine(targetDirectory, relativePath));
+		}
+
+		foreach (var filePath in Directory.EnumerateFiles(sourceDirectory, "*", SearchOption.AllDirectories))
+		{
+			cancellationToken.ThrowIfCancellationRequested();
+
+			var relativePath = Path.GetRelativePath(sourceDirectory, filePath);
+			var targetFilePath = Path.Combine(targetDirectory, relativePath);
+			Directory.CreateDirectory(Path.GetDirectoryName(targetFilePath)!);
+
+			await using var source = File.OpenRead(filePath);
+			await using var destination = File.Create(targetFilePath);
+			await source.CopyToAsync(destination, cancellationToken);
+		}
+	}
+
+	private static bool ContainsWorldSaveFiles(string directory)
+	{
+		if (!Directory.Exists(directory))
+		{
+			return false;
+		}
+
+		// Any one marker is enough, so a folder holding only a Players subfolder qualifies.
+		return File.Exists(Path.Combine(directory, "Level.sav"))
+			|| File.Exists(Path.Combine(directory, "LevelMeta.sav"))
+			|| Directory.Exists(Path.Combine(directory, "Players"));
+	}
+
+	/// <summary>
+	/// An unreadable tree reports size 0 rather than breaking the backup listing.
+	/// </summary>
+	private static long GetDirectorySize(string directory)
+	{
+		try
+		{
+			return Directory.EnumerateFiles(directory, "*", SearchOption.AllDirectories)
+				.Sum(file => new FileInfo(file).Length);
+		}
+		catch
+		{
+			return 0;
+		}
+	}
+
+	private static void TryDeleteDirectory(string path)
+	{
+		try
+		{
+			if (Directory.Exists(path))
+			{
+				Directory.Delete(path, recursive: true);
+			}
+		}
+		catch
+		{
+			// 일부 파일은 Windows에서 잠김 상태일 수 있으므로 원본 파일 복사는 계속 시도합니다.
+		}
+	}
 }

@@ -80,9 +80,12 @@ public sealed partial class SteamLibraryDiscoveryService
     {
         var paths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
-        AddRegistryPath(paths, Registry.CurrentUser, @"Software\Valve\Steam", "SteamPath");
-        AddRegistryPath(paths, Registry.LocalMachine, @"SOFTWARE\WOW6432Node\Valve\Steam", "InstallPath");
-        AddRegistryPath(paths, Registry.LocalMachine, @"SOFTWARE\Valve\Steam", "InstallPath");
+        if (OperatingSystem.IsWindows())
+        {
+            AddRegistryPath(paths, Registry.CurrentUser, @"Software\Valve\Steam", "SteamPath");
+            AddRegistryPath(paths, Registry.LocalMachine, @"SOFTWARE\WOW6432Node\Valve\Steam", "InstallPath");
+            AddRegistryPath(paths, Registry.LocalMachine, @"SOFTWARE\Valve\Steam", "InstallPath");
+        }
 
         var programFilesX86 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
         if (!string.IsNullOrWhiteSpace(programFilesX86))

@@ -28,9 +28,14 @@ public sealed partial class SteamWorkshopSearchService
 
     /// <summary>
     /// One client is shared by every call so connections are reused; its 20-second timeout and
-    /// default headers are set once in CreateHttpClient.
+    /// default headers are set once in CreateHttpClient unless the caller hands in its own client.
     /// </summary>
-    private static readonly HttpClient HttpClient = CreateHttpClient();
+    private readonly HttpClient _httpClient;
+
+    public SteamWorkshopSearchService(HttpClient? httpClient = null)
+    {
+        _httpClient = httpClient ?? CreateHttpClient();
+    }
 
     [GeneratedRegex("steamcommunity\\.com/sharedfiles/filedetails/\\?id=(?<id>\\d{8,20})", RegexOptions.IgnoreCase)]
     private static partial Regex WorkshopLinkRegex();
@@ -80,7 +85,7 @@ public sealed partial class SteamWorkshopSearchService
         return match.Success ? match.Groups["id"].Value : string.Empty;
     }
 
-    private static async Task<IReadOnlyList<string>> SearchWorkshopIdsAsync(
+    private async Task<IReadOnlyList<string>> SearchWorkshopIdsAsync(
         string query,
         CancellationToken cancellationToken)
     {
@@ -88,7 +93,7 @@ public sealed partial class SteamWorkshopSearchService
                   $"&searchtext={Uri.EscapeDataString(query)}" +
                   "&browsesort=textsearch&section=readytouseitems&numperpage=30";
 
-        using var response = await HttpClient.GetAsync(url, cancellationToken);
+        using var response = await _httpClient.GetAsync(url, cancellationToken);
         response.EnsureSuccessStatusCode();
         var html = await response.Content.ReadAsStringAsync(cancellationToken);
 
@@ -101,7 +106,7 @@ public sealed partial class SteamWorkshopSearchService
             .ToArray();
     }
 
-    private static async Task<IReadOnlyList<SteamWorkshopSearchItem>> GetDetailsAsync(
+    public async Task<IReadOnlyList<SteamWorkshopSearchItem>> GetDetailsAsync(
         IReadOnlyList<string> workshopIds,
         CancellationToken cancellationToken)
     {
@@ -115,7 +120,7 @@ public sealed partial class SteamWorkshopSearchService
             form.Add(new KeyValuePair<string, string>($"publishedfileids[{index}]", workshopIds[index]));
 
         using var content = new FormUrlEncodedContent(form);
-        using var response = await HttpClient.PostAsync(DetailsEndpoint, content, cancellationToken);
+        using var response = await _httpClient.PostAsync(DetailsEndpoint, content, cancellationToken);
         response.EnsureSuccessStatusCode();
 
         await using var responseStream = await response.Content.ReadAsStreamAsync(cancellationToken);

@@ -108,6 +108,7 @@ public sealed class PalWorldRatesSettingsView : UserControl
         // The casts expect the root's child to be a ScrollViewer wrapping a StackPanel, and they
         // throw InvalidCastException if it is shaped differently.
         var stack = (StackPanel)((ScrollViewer)root.Child).Content;
+        stack.Children.Add(CreateStatusBar());
 
         // GroupBy keeps categories in the order they first appear, and definitions inside a group
         // keep their list order, so card and tile order follow the definition list.

@@ -12,7 +12,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using DralaTra.Constants;
 using DralaTra.Models;
 
 namespace DralaTra.Views;

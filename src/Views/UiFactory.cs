@@ -77,11 +77,19 @@ internal static class UiFactory
     }
 
     /// <summary>
+    /// The StackPanel inside CreateRoot's ScrollViewer, where a page adds its cards.
+    /// </summary>
+    public static StackPanel GetRootStack(Border root)
+    {
+        return (StackPanel)((ScrollViewer)root.Child).Content;
+    }
+
+    /// <summary>
     /// The title and subtitle always come first, and the children follow in the order they are
     /// enumerated. A WPF element can have only one parent, so passing a child that is already in
     /// another panel throws when it is added here.
     /// </summary>
-    public static Border CreateCard(string title, string subtitle, IEnumerable<UIElement> children)
+    public static Border CreateCard(string title, string subtitle, params IEnumerable<UIElement> children)
     {
         var panel = new StackPanel();
         panel.Children.Add(new TextBlock
@@ -130,7 +138,7 @@ internal static class UiFactory
     /// <summary>
     /// Builds the card through CreateCard, so it gets the same layout, padding and shadow.
     /// </summary>
-    public static Border CreateTerminalCard(string title, string subtitle, IEnumerable<UIElement> children)
+    public static Border CreateTerminalCard(string title, string subtitle, params IEnumerable<UIElement> children)
     {
         var card = CreateCard(title, subtitle, children);
         card.BorderBrush = BorderBrush;
