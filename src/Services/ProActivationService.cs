@@ -4,7 +4,7 @@
  * licence server's answer is all there is.
  */
 using System.Net.Http;
-using System.Net.Http.Json;
+using System.Text;
 using System.Text.Json;
 using DralaTra.Models;
 
@@ -33,9 +33,9 @@ public sealed class ProActivationService
 
         try
         {
-            using var response = await _httpClient.PostAsJsonAsync(
+            using var response = await _httpClient.PostAsync(
                 _configuration.LicenseServerUrl,
-                new { key = activationKey, machine = Environment.MachineName });
+                new StringContent(JsonSerializer.Serialize(new { key = activationKey, machine = Environment.MachineName }), Encoding.UTF8, "application/json"));
             if (!response.IsSuccessStatusCode)
             {
                 return new ProActivationResult { Ok = false, Message = $"라이선스 서버 응답 오류: HTTP {(int)response.StatusCode}" };
