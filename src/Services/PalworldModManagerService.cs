@@ -210,7 +210,7 @@ public sealed class PalworldModManagerService
         try
         {
             EnsureServerStopped();
-            var settings = LoadRequiredSettings(settingsPath);
+            var settings = _palModSettings.Load(settingsPath);
             _palModSettings.RemoveWorkshopRootDirWithBackup(settings);
             await _palModSettings.SaveAsync(settings, true, cancellationToken);
             _log.Info("WorkshopRootDir 설정을 주석 처리하고 T2 선택 관리 모드로 전환했습니다.");
