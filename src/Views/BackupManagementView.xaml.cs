@@ -211,8 +211,7 @@ public sealed class BackupManagementView : UserControl
         }
         catch (Exception ex)
         {
-            // Only the exception message is shown; the SafetyBackupPath and WorldFolderPath
-            // entries the service adds to ex.Data are not read here.
+            // Only the exception message is shown.
             _statusText.Text = ex.Message;
             _statusText.Foreground = UiFactory.RedBrush;
             _notify("백업 복구 실패: " + ex.Message);
@@ -224,8 +223,7 @@ public sealed class BackupManagementView : UserControl
         try
         {
             // Creates the folder first so the shell always has something to open. This is the
-            // launcher's AlroMexSavedata\Backups folder, not the game's SaveGames tree that the
-            // list scans.
+            // server's Pal\Saved folder, which holds the SaveGames tree that the list scans.
             Directory.CreateDirectory(_backupService.SavedFolderPath);
             Process.Start(new ProcessStartInfo { FileName = _backupService.SavedFolderPath, UseShellExecute = true });
         }

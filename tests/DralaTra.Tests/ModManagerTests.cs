@@ -86,6 +86,13 @@ public sealed class ModManagerTests
         var applied = (await mods.Manager.LoadAsync()).Mods.Single(mod => mod.WorkshopId == "2001");
         Assert.True(applied.IsCopiedToServer && applied.IsActive && !applied.IsDeployed);
         Assert.Equal("활성화됨 / 서버 재시작 필요", applied.StatusText);
+
+        File.WriteAllText(Path.Combine(mods.WorkshopRoot, "2001", "Info.json"), ModSetup.Info("ModA", "1.1", dependencies: "[\"LibB\"]"));
+        snapshot = await mods.Manager.LoadAsync();
+        var outdated = snapshot.Mods.Single(mod => mod.WorkshopId == "2001");
+        Assert.Equal((true, "업데이트 가능"), (outdated.IsUpdateAvailable, outdated.StatusText));
+        await mods.Manager.UpdateAsync(outdated, snapshot);
+        Assert.False((await mods.Manager.LoadAsync()).Mods.Single(mod => mod.WorkshopId == "2001").IsUpdateAvailable);
     }
 
     [Fact]
