@@ -186,6 +186,7 @@ public sealed partial class SteamCmdService
         process.BeginErrorReadLine();
         try
         {
+            // Returns once the process has exited and its redirected output has been read to the end.
             await process.WaitForExitAsync(cancellationToken);
         }
         catch (OperationCanceledException)
@@ -194,8 +195,6 @@ public sealed partial class SteamCmdService
             throw;
         }
 
-        // The parameterless wait returns only after the redirected streams reach their end.
-        process.WaitForExit();
         return new ProcessResult(process.ExitCode, output.ToString(), error.ToString());
 
         void Collect(StringBuilder target, string? line)
