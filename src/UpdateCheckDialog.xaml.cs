@@ -1,9 +1,10 @@
 /*
  * Shows an update prompt drawn entirely by a cropped embedded image, with invisible hotspot
  * buttons laid over it. ApplyMode picks the image and crop rectangle and places the hotspots by
- * margin in the crop's pixel coordinates. SetPopupImage sizes the surface and the Viewbox to the
- * crop so those margins line up, and the DownOnly Viewbox shrinks the whole picture uniformly when
- * the window is smaller. The primary hotspot returns true; close and secondary return false.
+ * margin in the crop's pixel coordinates. SetPopupImage sizes the surface to the crop and caps the
+ * Viewbox at it so those margins line up, and the DownOnly Viewbox shrinks the whole picture
+ * uniformly when the window is smaller. The primary hotspot returns true; close and secondary
+ * return false.
  */
 using System.Windows;
 using System.Windows.Controls;
@@ -70,8 +71,8 @@ public partial class UpdateCheckDialog : Window
         PopupImage.Source = new CroppedBitmap(bitmap, cropRect);
         PopupSurface.Width = cropRect.Width;
         PopupSurface.Height = cropRect.Height;
-        PopupViewbox.Width = cropRect.Width;
-        PopupViewbox.Height = cropRect.Height;
+        PopupViewbox.MaxWidth = cropRect.Width;
+        PopupViewbox.MaxHeight = cropRect.Height;
     }
 
     private void ConfirmButton_Click(object sender, RoutedEventArgs e)

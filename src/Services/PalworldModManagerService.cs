@@ -278,9 +278,9 @@ public sealed class PalworldModManagerService
         }
         catch
         {
-            // Any failure, including a failed settings save, puts the workshop copy back from the
-            // backup. The settings file is not restored here.
-            await RestoreWorkshopCopyAsync(target, backupPath, mod, cancellationToken);
+            // Any failure, including a failed settings save or a cancellation, puts the workshop
+            // copy back from the backup. The settings file is not restored here.
+            await RestoreWorkshopCopyAsync(target, backupPath, mod, CancellationToken.None);
             throw;
         }
         return ModOperationResult.Success(mod.DisplayName + " " + operation + "이 완료되었습니다. 서버 재시작 후 적용됩니다.", true, backupPath);

@@ -61,8 +61,7 @@ public sealed partial class SteamLibraryDiscoveryService
         {
             // Trailing separators are trimmed because GetFileName would otherwise yield no last
             // folder name for a path ending in a separator, and the name check would fail.
-            var normalized = Path.GetFullPath(path)
-                .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            var normalized = Path.TrimEndingDirectorySeparator(Path.GetFullPath(path));
             if (string.Equals(Path.GetFileName(normalized), workshopAppId, StringComparison.OrdinalIgnoreCase))
                 return true;
 
@@ -152,8 +151,7 @@ public sealed partial class SteamLibraryDiscoveryService
         {
             // Forward slashes are converted first. GetFullPath then resolves relative input and
             // rejects malformed paths with exceptions that the catch below absorbs.
-            var normalized = Path.GetFullPath(candidate.Replace('/', Path.DirectorySeparatorChar))
-                .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            var normalized = Path.TrimEndingDirectorySeparator(Path.GetFullPath(candidate.Replace('/', Path.DirectorySeparatorChar)));
 
             if (Directory.Exists(normalized))
             {

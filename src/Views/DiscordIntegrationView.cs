@@ -83,6 +83,13 @@ public sealed class DiscordIntegrationView : UserControl
         _webhookBox.PasswordChanged += (_, _) => ScheduleAutoApply();
         _autoApplyTimer.Tick += async (_, _) =>
         {
+            // While a save is awaited the timer keeps running, so an edit made meanwhile is
+            // applied on a later tick.
+            if (_applying)
+            {
+                return;
+            }
+
             // Stopping first makes each pause in input produce exactly one apply.
             _autoApplyTimer.Stop();
             await ApplyAsync();
@@ -146,7 +153,7 @@ public sealed class DiscordIntegrationView : UserControl
 
     private void ScheduleAutoApply()
     {
-        if (_loading || _applying)
+        if (_loading)
         {
             return;
         }
@@ -156,11 +163,14 @@ public sealed class DiscordIntegrationView : UserControl
         _autoApplyTimer.Start();
     }
 
-    private async Task ApplyAsync()
+    /// <summary>
+    /// Returns false only when the save routine throws.
+    /// </summary>
+    private async Task<bool> ApplyAsync()
     {
         if (_loading || _applying)
         {
-            return;
+            return true;
         }
 
         // Cancels any pending debounced save, because this apply reads the current value of every
@@ -177,6 +187,7 @@ public sealed class DiscordIntegrationView : UserControl
                     : "설정 저장 완료, 서버 시작 후 자동 실행됩니다."
                 : "디스코드 연동 중지됨";
             _statusText.Foreground = enabled ? UiFactory.GreenBrush : UiFactory.MutedBrush;
+            return true;
         }
         catch (Exception ex)
         {
@@ -188,6 +199,7 @@ public sealed class DiscordIntegrationView : UserControl
             _statusText.Text = ex.Message;
             _statusText.Foreground = UiFactory.RedBrush;
             _notify(ex.Message);
+            return false;
         }
         finally
         {
@@ -203,8 +215,13 @@ public sealed class DiscordIntegrationView : UserControl
             return;
         }
 
-        // Saves the current field values before the monitor restart is requested.
-        await ApplyAsync();
+        // Saves the current field values before the monitor restart is requested, and requests
+        // none when that save fails.
+        if (!await ApplyAsync())
+        {
+            return;
+        }
+
         try
         {
             await _monitorService.RestartAsync();

@@ -1035,6 +1035,9 @@ public partial class ModManagementView : UserControl
         {
             _operationInProgress = false;
             SetLoadingState(false);
+            // The refresh above rendered its rows while the flag was still set; this redraws them
+            // unlocked.
+            RenderMods();
         }
     }
 

@@ -112,11 +112,20 @@ public sealed class WebUiSettingsView : UserControl
         _settings.WebUiAdminPassword = _adminPasswordBox.Password;
 
         // The save runs before the host is started or stopped, and RefreshStatus runs last so the
-        // status line shows the host state after the change.
-        await _settingsService.SaveAsync(_settings);
-        await _webUiHost.EnsureStartedOrStoppedAsync();
-        RefreshStatus();
-        _notify("WebUI 설정이 자동 적용되었습니다.");
+        // status line shows the host state after the change, or after a failure such as a port in
+        // use, which is shown as a notification.
+        try
+        {
+            await _settingsService.SaveAsync(_settings);
+            await _webUiHost.EnsureStartedOrStoppedAsync();
+            RefreshStatus();
+            _notify("WebUI 설정이 자동 적용되었습니다.");
+        }
+        catch (Exception ex)
+        {
+            RefreshStatus();
+            _notify("WebUI 설정 적용 실패: " + ex.Message);
+        }
     }
 
     private void OpenBrowser()
