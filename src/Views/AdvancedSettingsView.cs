@@ -125,7 +125,7 @@ public sealed class AdvancedSettingsView : UserControl
         var root = UiFactory.CreateRoot("고급 설정", "서버 자동 복구, 정기 재시작, 자동 업데이트를 관리합니다.");
         // Relies on CreateRoot returning a Border whose child is a ScrollViewer holding a
         // StackPanel; any other shape makes these casts throw InvalidCastException.
-        var stack = (StackPanel)((ScrollViewer)((Border)root).Child).Content;
+        var stack = (StackPanel)((ScrollViewer)root.Child).Content;
 
         stack.Children.Add(UiFactory.CreateCard(
             "Community 서버 공개",

@@ -97,7 +97,7 @@ public sealed class RatesSettingsView : UserControl
             "배율 설정",
             "값을 입력하거나 막대바를 드래그하면 자동으로 설정 파일에 반영됩니다.");
 
-        var stack = (StackPanel)((ScrollViewer)((Border)root).Child).Content;
+        var stack = (StackPanel)((ScrollViewer)root.Child).Content;
         // The status line sits above the cards and shows the loaded, pending, saved or error
         // state.
         stack.Children.Add(_statusText);
